@@ -283,7 +283,6 @@ namespace AlvaLix
 
         private void Open_Clicked(object sender, System.EventArgs e)
         {
-            this.Hide();
             if (Coms.SelectedItem != null)
             {
                 String ComName = Coms.SelectedItem.ToString();
@@ -300,6 +299,7 @@ namespace AlvaLix
 
                     Terminal term = new Terminal(port1);
                     term.Closing += new CancelEventHandler(ManualTerminalWindowClosing);
+                    this.Hide();
                     term.Show();
                 }
                 catch

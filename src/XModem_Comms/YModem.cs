@@ -62,6 +62,7 @@ namespace AlvaLix
 
         void WriteToLog(string txt)
         {
+            System.Diagnostics.Trace.WriteLine(txt);
         }
 
 
