@@ -268,6 +268,7 @@ namespace AlvaLix
         
         public UserControl GetTerminalAsUserControl()
         {
+            Content = null;
             return new UserControl() { Content = layout };
         }
 
