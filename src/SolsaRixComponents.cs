@@ -33,7 +33,7 @@ namespace AlvaLix
         private Label status;
         private Grid layout_coms;
         private Button Open;
-        private SerialPort port1;
+        private SerialPort manualPort;
         private int BaudRate = 9600;
         private string AdditionalTitle = "";
 
@@ -147,7 +147,7 @@ namespace AlvaLix
             TermText.BorderThickness = new Thickness(0);
             TermText.RequestBringIntoView += new RequestBringIntoViewEventHandler(OnRequestBringIntoView);
             TermText.PreviewKeyDown += new KeyEventHandler(TermText_PreviewKeyDown);
-            TermText.PreviewTextInput += new TextCompositionEventHandler(TermText_PreivewTextInput);
+            TermText.PreviewTextInput += new TextCompositionEventHandler(TermText_PreviewTextInput);
             DataObject.AddPastingHandler(TermText, OnPaste);
 
             TerminalScrollViewer = new ScrollViewer();
@@ -181,10 +181,10 @@ namespace AlvaLix
             logMenuItem.InputGestureText = "Ctrl+L";
             logMenuItem.Click += new RoutedEventHandler(Log_Click);
 
-            MenuItem Close0 = new MenuItem();
-            File.Items.Add(Close0);
-            Close0.Header = "Close";
-            Close0.Click += new RoutedEventHandler(Close_Click);
+            MenuItem closeMenuItem = new MenuItem();
+            File.Items.Add(closeMenuItem);
+            closeMenuItem.Header = "Close";
+            closeMenuItem.Click += new RoutedEventHandler(Close_Click);
 
             MenuItem Format = new MenuItem();
             Format.Header = "Format";
@@ -292,21 +292,21 @@ namespace AlvaLix
 
                 try
                 {
-                    port1 = new SerialPort(ComName, BaudRate, Parity.None, 8, StopBits.One);
-                    port1.ReadTimeout = 100;
-                    port1.WriteTimeout = 100;
-                    port1.Open();
+                    manualPort = new SerialPort(ComName, BaudRate, Parity.None, 8, StopBits.One);
+                    manualPort.ReadTimeout = 100;
+                    manualPort.WriteTimeout = 100;
+                    manualPort.Open();
                     Thread.Sleep(500);
 
-                    Terminal term = new Terminal(port1);
+                    Terminal term = new Terminal(manualPort);
                     term.Closing += new CancelEventHandler(ManualTerminalWindowClosing);
                     this.Hide();
                     term.Show();
                 }
                 catch
                 {
-                    port1.Close();
-                    port1.Dispose();
+                    manualPort.Close();
+                    manualPort.Dispose();
                     System.Windows.MessageBox.Show(ComName + " could not be opened. It may be in use by another program.", "Could Not Open COM Port", System.Windows.MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 
@@ -317,8 +317,8 @@ namespace AlvaLix
 
         private void ManualTerminalWindowClosing(object sender, System.EventArgs e)
         {
-            port1.Close();
-            port1.Dispose();
+            manualPort.Close();
+            manualPort.Dispose();
             this.Close();
         }
 
@@ -427,7 +427,7 @@ namespace AlvaLix
             }           
         }
 
-        private void TermText_PreivewTextInput(object sender, TextCompositionEventArgs e)
+        private void TermText_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             try
             {
@@ -704,24 +704,24 @@ namespace AlvaLix
             });
         }
 
-        private bool WakeOnCom(SerialPort port1)
+        private bool WakeOnCom(SerialPort port)
         {
             
-            int defaultTimeOut = port1.ReadTimeout;
-            port1.ReadTimeout = 100;
+            int defaultTimeOut = port.ReadTimeout;
+            port.ReadTimeout = 100;
 
             Boolean success = false;
             for (int i = 30; i > 0; i--)
             {
                 if (cancel)
                     break;
-                port1.Write(new byte[] { 0x03 }, 0, 1);
+                port.Write(new byte[] { 0x03 }, 0, 1);
                 Thread.Sleep(500);
-                port1.Write(new byte[] { 0x03 }, 0, 1);
+                port.Write(new byte[] { 0x03 }, 0, 1);
                 Thread.Sleep(500);
-                port1.Write(new byte[] { 0x03 }, 0, 1);
-                String[] _dataOut = new String[] { "empty" };
-                if (SolsaRix.checkForPrompt(port1, prompt, _dataOut))
+                port.Write(new byte[] { 0x03 }, 0, 1);
+                String[] sleep = new String[] { "empty" };
+                if (SolsaRix.checkForPrompt(port, prompt, sleep))
                 {
                     success = true;
                     break;
@@ -732,7 +732,7 @@ namespace AlvaLix
                 });
             }
 
-            port1.ReadTimeout = defaultTimeOut;
+            port.ReadTimeout = defaultTimeOut;
 
             return success;
         }
