@@ -119,7 +119,7 @@ namespace AlvaLix
         {
             items = new List<FileStats>();
             string[] file_stats;
-            string MyDoc = null;
+            string line = null;
             int tempResult;
 
             try
@@ -131,14 +131,14 @@ namespace AlvaLix
                 {
                     try
                     {
-                        MyDoc = port.ReadLine();
+                        line = port.ReadLine();
                     }
                     catch
                     {
                         return false;
                     }
 
-                    file_stats = MyDoc.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    file_stats = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     if((file_stats.Length > 1) && (int.TryParse(file_stats[1], NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempResult)))
                     {
                         break;
@@ -149,13 +149,13 @@ namespace AlvaLix
                 int numFilesAdded = 0;
                 while (true)
                 {
-                    if (MyDoc.Contains("<DIR>"))
+                    if (line.Contains("<DIR>"))
                     {
-                        MyDoc = port.ReadLine();
+                        line = port.ReadLine();
                         continue;
                     }
-                    if (string.IsNullOrEmpty(MyDoc.Trim())){ break; }
-                    file_stats = MyDoc.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (string.IsNullOrEmpty(line.Trim())){ break; }
+                    file_stats = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 
                     //if time stamp is included
                     if (file_stats.Length > 2)
@@ -172,7 +172,7 @@ namespace AlvaLix
                     numFilesAdded++;
                     numFiles(numFilesAdded);
 
-                    MyDoc = port.ReadLine();
+                    line = port.ReadLine();
                 }
 
                 //discard any remaining data or extra lines
