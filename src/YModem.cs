@@ -285,12 +285,9 @@ namespace AlvaLix
                 return 0;
             }
 
-            int firstByteAsInt = Convert.ToInt32(firstByte[0]);
-
-
             byte[] checkSum = new byte[2];
 
-            switch (firstByteAsInt)
+            switch (firstByte[0])
             {
                 //SOH - 128 Bytes
                 case SOH:
@@ -373,7 +370,7 @@ namespace AlvaLix
 
         private class Crc16Ccitt
         {
-            const ushort poly = 4129;
+            const ushort poly = 0x1021;
             ushort[] table = new ushort[256];
             ushort initialValue = 0;
 
